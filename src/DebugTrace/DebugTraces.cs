@@ -43,7 +43,7 @@ namespace Intel.DebugTrace
         private static void Print(DEBUG_PRINT_LEVEL DebugLevel, String SourceFile, String MethodName, int SourceLine, String DebugString)
         {
 #if DEBUG
-            if (DebugLevel == DEBUG_PRINT_LEVEL.ERROR)
+            if (DebugLevel == DEBUG_PRINT_LEVEL.DBG_LEVEL_ERROR)
             {
                 if (System.Diagnostics.Debug.IndentLevel > 0)
                 {

@@ -19,20 +19,6 @@ using DEBUG_PRINT_LEVEL = Intel.DebugTrace.DEBUG_PRINT_LEVEL;
 
 namespace Intel.SmartPinLib.ProfileManager
 {
-    #region Event Delegates
-
-    public delegate void ApplicationItem_OnGetFilesEventDelegate(object sender, ApplicationItemEventArgs e);
-    public delegate void ApplicationItem_OnAddFileEventDelegate(object sender, ApplicationItemEventArgs e);
-    public delegate void ApplicationItem_OnRemoveFileEventDelegate(object sender, ApplicationItemEventArgs e);
-    public delegate void ApplicationFileItem_OnEnabledChangedEventDelegate(object sender, ApplicationFileItemEventArgs e);
-    public delegate void ApplicationFileItem_OnPinEventDelegate(object sender, ApplicationFileItemEventArgs e);
-    public delegate void ApplicationFileItem_OnUnpinEventDelegate(object sender, ApplicationFileItemEventArgs e);
-    public delegate void ApplicationItem_OnPinEventDelegate(object sender, ApplicationItemEventArgs e);
-    public delegate void ApplicationItem_OnPinFailureEventDelegate(object sender, ApplicationItemFailureEventArgs e);
-    public delegate void ApplicationItem_OnUnpinEventDelegate(object sender, ApplicationItemEventArgs e);
-    public delegate void ApplicationItem_OnUnpinFailureEventDelegate(object sender, ApplicationItemFailureEventArgs e);
-    #endregion
-
     [XmlRoot]
     [Serializable]
     public class ApplicationItem : INotifyPropertyChanged
