@@ -183,15 +183,7 @@ namespace Intel.SmartPinLib.ProfileManager
         /// <exception cref="ProfileItemPinException">Carries the items that failed.</exception>
         public void Pin()
         {
-            ApplicationItemList failedItems = new ApplicationItemList();
-
-            foreach (ApplicationItem appItem in new ApplicationItemList(Applications))
-            {
-                if (appItem.Enabled && (appItem.Pin() != SmartPinError.Status_Success))
-                {
-                    failedItems.Add(appItem);
-                }
-            }
+            ApplicationItemList failedItems = ForEachEnabledItem(appItem => appItem.Pin());
 
             ProfileItem_OnPinEventDelegate handlers = OnPinEvent;
             if (handlers != null)
@@ -211,15 +203,7 @@ namespace Intel.SmartPinLib.ProfileManager
         /// <exception cref="ProfileItemUnpinException">Carries the items that failed.</exception>
         public void Unpin()
         {
-            ApplicationItemList failedItems = new ApplicationItemList();
-
-            foreach (ApplicationItem appItem in new ApplicationItemList(Applications))
-            {
-                if (appItem.Enabled && (appItem.Unpin() != SmartPinError.Status_Success))
-                {
-                    failedItems.Add(appItem);
-                }
-            }
+            ApplicationItemList failedItems = ForEachEnabledItem(appItem => appItem.Unpin());
 
             ProfileItem_OnUnpinEventDelegate handlers = OnUnpinEvent;
             if (handlers != null)
@@ -344,6 +328,25 @@ namespace Intel.SmartPinLib.ProfileManager
         #endregion
 
         #region Private Methods
+        /// <summary>
+        /// Runs the operation on each enabled application item.
+        /// </summary>
+        /// <returns>The items whose operation did not succeed.</returns>
+        private ApplicationItemList ForEachEnabledItem(Func<ApplicationItem, SmartPinError> operation)
+        {
+            ApplicationItemList failedItems = new ApplicationItemList();
+
+            foreach (ApplicationItem appItem in new ApplicationItemList(Applications))
+            {
+                if (appItem.Enabled && (operation(appItem) != SmartPinError.Status_Success))
+                {
+                    failedItems.Add(appItem);
+                }
+            }
+
+            return failedItems;
+        }
+
         private void Applications_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (e.OldItems != null)
