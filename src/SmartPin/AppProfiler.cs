@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 
 using Intel.DebugTrace;
 
@@ -36,6 +35,7 @@ namespace Intel.SmartPin
 
         private string m_appPath;
         private string m_workingDirectory;
+        private SortByFlag[] m_sortFlags;
 
         /// <param name="appPath">Path of the application's executable.</param>
         public AppProfiler(string appPath)
@@ -89,7 +89,14 @@ namespace Intel.SmartPin
                 } // finally
             } // using
 
-            return appFiles.OrderBy(path => path, Comparer<string>.Create((path1, path2) => CompareBy(sortFlags, path1, path2))).ToArray();
+            // No keys keep the order found: List.Sort is not stable, so it is not called then.
+            if (sortFlags.Length != 0)
+            {
+                m_sortFlags = sortFlags;
+                appFiles.Sort(new Comparison<string>(CompareBy));
+            } // if
+
+            return appFiles.ToArray();
         } // GetAppFiles
 
         #region Private Methods
@@ -106,14 +113,29 @@ namespace Intel.SmartPin
                     if (File.Exists(module.FileName))
                     {
                         string filePath = Path.GetFullPath(module.FileName);
-                        if (!appFiles.Contains(filePath, StringComparer.OrdinalIgnoreCase))
+                        bool isListed = false;
+                        foreach (string appFile in appFiles)
+                        {
+                            if (String.Compare(appFile, filePath, true/*ignoreCase*/) == 0)
+                            {
+                                isListed = true;
+                                break;
+                            } // if
+                        } // foreach
+
+                        if (!isListed)
                         {
                             appFiles.Add(filePath);
                         } // if
                     } // if
                 } // foreach
             } // try
-            catch (Exception ex) when ((ex is InvalidOperationException) || (ex is Win32Exception))
+            catch (InvalidOperationException ex)
+            {
+                // The process ended while its modules were read.
+                DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_INFO, String.Format("[AppProfiler.AddModules] Exception: {0} (type {1})", ex.Message, ex.GetType().ToString()));
+            } // catch
+            catch (Win32Exception ex)
             {
                 // The process ended while its modules were read.
                 DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_INFO, String.Format("[AppProfiler.AddModules] Exception: {0} (type {1})", ex.Message, ex.GetType().ToString()));
@@ -121,11 +143,11 @@ namespace Intel.SmartPin
         } // AddModules
 
         /// <summary>
-        /// Compares two files by each key in turn.
+        /// Compares two files by each key of m_sortFlags in turn.
         /// </summary>
-        private static int CompareBy(SortByFlag[] sortFlags, string path1, string path2)
+        private int CompareBy(string path1, string path2)
         {
-            foreach (SortByFlag sortFlag in sortFlags)
+            foreach (SortByFlag sortFlag in m_sortFlags)
             {
                 int result;
                 switch (sortFlag)
