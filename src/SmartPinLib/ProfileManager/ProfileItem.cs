@@ -183,7 +183,7 @@ namespace Intel.SmartPinLib.ProfileManager
         /// <exception cref="ProfileItemPinException">Carries the items that failed.</exception>
         public void Pin()
         {
-            ApplicationItemList failedItems = ForEachEnabledItem(appItem => appItem.Pin());
+            ApplicationItemList failedItems = PinEnabledItems(true);
 
             ProfileItem_OnPinEventDelegate handlers = OnPinEvent;
             if (handlers != null)
@@ -203,7 +203,7 @@ namespace Intel.SmartPinLib.ProfileManager
         /// <exception cref="ProfileItemUnpinException">Carries the items that failed.</exception>
         public void Unpin()
         {
-            ApplicationItemList failedItems = ForEachEnabledItem(appItem => appItem.Unpin());
+            ApplicationItemList failedItems = PinEnabledItems(false);
 
             ProfileItem_OnUnpinEventDelegate handlers = OnUnpinEvent;
             if (handlers != null)
@@ -329,16 +329,17 @@ namespace Intel.SmartPinLib.ProfileManager
 
         #region Private Methods
         /// <summary>
-        /// Runs the operation on each enabled application item.
+        /// Pins, or unpins, each enabled application item.
         /// </summary>
-        /// <returns>The items whose operation did not succeed.</returns>
-        private ApplicationItemList ForEachEnabledItem(Func<ApplicationItem, SmartPinError> operation)
+        /// <param name="pin">True to pin, false to unpin.</param>
+        /// <returns>The items that did not succeed.</returns>
+        private ApplicationItemList PinEnabledItems(bool pin)
         {
             ApplicationItemList failedItems = new ApplicationItemList();
 
             foreach (ApplicationItem appItem in new ApplicationItemList(Applications))
             {
-                if (appItem.Enabled && (operation(appItem) != SmartPinError.Status_Success))
+                if (appItem.Enabled && ((pin ? appItem.Pin() : appItem.Unpin()) != SmartPinError.Status_Success))
                 {
                     failedItems.Add(appItem);
                 }
