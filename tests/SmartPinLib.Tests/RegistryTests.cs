@@ -1,3 +1,5 @@
+using System;
+
 using Intel.SmartPinLib.Reg;
 using Microsoft.Win32;
 using Xunit;
@@ -67,6 +69,24 @@ namespace Intel.SmartPinLib.Tests
             finally
             {
                 SmartPinRegistry.SetCurrentProfile(previous);
+            }
+        }
+
+        [Fact]
+        public void ReadingTheCurrentProfileOpensTheKeyReadOnly()
+        {
+            string serviceKey = SmartPinRegistry.SMARTPIN_KEY;
+            SmartPinRegistry.SMARTPIN_KEY = "SOFTWARE\\SmartPinTests." + Guid.NewGuid().ToString("N");
+            try
+            {
+                // Opened for writing, the key would be created here, and denied without elevated rights.
+                Assert.Equal("", SmartPinRegistry.GetCurrentProfile());
+                Assert.Null(Registry.LocalMachine.OpenSubKey(SmartPinRegistry.SMARTPIN_KEY));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(SmartPinRegistry.SMARTPIN_KEY, false);
+                SmartPinRegistry.SMARTPIN_KEY = serviceKey;
             }
         }
     }

@@ -279,22 +279,26 @@ namespace Intel.SmartPinLib.Reg
             if (rk != null)
             {
                 SetStringValue(ref rk, SMARTPIN_CURRENTPROFILE_KEY, ProfileName);
+                rk.Close();
             }
         }
 
         // GetCurrentProfile return current profile name, if the key does not exist it will return an empty string
         public static string GetCurrentProfile()
         {
-            // Opening writeable goes through CreateSubKey, so a read can create the key if it is
-            // absent.
-            RegistryKey rk = GetSmartPinKey(true);
+            // Opened read-only, so a read needs no elevated rights and never creates the key.
+            RegistryKey rk = GetSmartPinKey(false);
             string strCurrentProfile = "";
 
             // GetStringValue may have set the string to null, so resetting it here keeps the
             // result never null. A null key also yields "".
-            if (rk != null && !GetStringValue(rk, SMARTPIN_CURRENTPROFILE_KEY, ref strCurrentProfile))
+            if (rk != null)
             {
-                strCurrentProfile = "";
+                if (!GetStringValue(rk, SMARTPIN_CURRENTPROFILE_KEY, ref strCurrentProfile))
+                {
+                    strCurrentProfile = "";
+                }
+                rk.Close();
             }
             return strCurrentProfile;
         }
