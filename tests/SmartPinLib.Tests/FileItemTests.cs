@@ -21,6 +21,7 @@ namespace Intel.SmartPinLib.Tests
             Assert.Equal(".Exe", item.Type);
             Assert.Equal(1234UL, item.ActualSize);
             Assert.True(item == sameFile);
+            Assert.Equal(item.GetHashCode(), sameFile.GetHashCode());
             sameFile.Enabled = false;
             Assert.False(item == sameFile);
             Assert.False(item.Equals(sameFile));

@@ -893,11 +893,13 @@ namespace Intel.SmartPinLib.ProfileManager
 
         protected void OnPropertyChanged(string name)
         {
-            // Listeners run synchronously on the thread that changed the property.
-            if (m_propChanged == null)
+            // Listeners run synchronously on the thread that changed the property. Read once, so a
+            // listener removed on another thread after the check cannot leave a null to call.
+            PropertyChangedEventHandler handler = m_propChanged;
+            if (handler == null)
                 return;
 
-            this.m_propChanged(this, new PropertyChangedEventArgs(name));
+            handler(this, new PropertyChangedEventArgs(name));
         }
         #endregion
 
@@ -921,8 +923,9 @@ namespace Intel.SmartPinLib.ProfileManager
 
         public override int GetHashCode()
         {
-            // XOR is a sufficient algorithm for this object (from Richter's "CLR via C#")
-            return (m_path.GetHashCode() ^ m_enabled.GetHashCode());
+            // XOR is a sufficient algorithm for this object (from Richter's "CLR via C#"). The path
+            // is hashed ignoring case, as Equals compares it.
+            return (StringComparer.CurrentCultureIgnoreCase.GetHashCode(m_path) ^ m_enabled.GetHashCode());
         } // GetHashCode()
 
         public static bool operator ==(ApplicationFileItem item1, ApplicationFileItem item2)
