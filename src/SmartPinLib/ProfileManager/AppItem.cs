@@ -177,7 +177,7 @@ namespace Intel.SmartPinLib.ProfileManager
             ActualSize = applicationItem.ActualSize;
             // The copied list is assigned rather than filled file by file, so
             // Files_CollectionChanged does not run for these files. They are registered in the
-            // loop below instead.
+            // loop below instead; the setter hooks the handler to the new list for later changes.
             Files = new ApplicationFileItemList(applicationItem.Files);
             ApplicationIcon = applicationItem.ApplicationIcon;
             PinningProgress = applicationItem.PinningProgress;
@@ -366,7 +366,11 @@ namespace Intel.SmartPinLib.ProfileManager
             {
                 lock (m_thisLock)
                 {
+                    // The handler moves with the list, so files added to or removed from the new
+                    // list are registered, counted and pinned, or unpinned.
+                    m_files.CollectionChanged -= Files_CollectionChanged;
                     m_files = value;
+                    m_files.CollectionChanged += Files_CollectionChanged;
                 }
                 OnPropertyChanged("Files");
             }
@@ -930,7 +934,8 @@ namespace Intel.SmartPinLib.ProfileManager
                     lock (m_thisLock)
                     {
                         item.RefCount = newRefCount;
-                        if (item.LBAData == null)
+                        // Counted as pinned only when there is LBA data to take over.
+                        if ((item.LBAData == null) && (appFile.LBAData != null))
                         {
                             item.LBAData = appFile.LBAData;
                             m_numPinnedFiles++;
@@ -1024,8 +1029,13 @@ namespace Intel.SmartPinLib.ProfileManager
                                 byte[] pinnedData = appFile.IsFilePinnedCallback(appFile);
                                 if (pinnedData == null)
                                 {
-                                    m_enabled = false;
-                                    m_numEnabledFiles--;
+                                    // Disabling the file runs OnFileEnabledChangedEventHandler,
+                                    // which drops the enabled count by one and rebuilds ActualSize
+                                    // from every other file; the sum this loop has built so far is
+                                    // put back, as the loop adds the rest.
+                                    UInt64 sizeSoFar = ActualSize;
+                                    appFile.Enabled = false;
+                                    ActualSize = sizeSoFar;
                                 }
                                 else
                                 {
@@ -2095,8 +2105,21 @@ namespace Intel.SmartPinLib.ProfileManager
             BitmapSizeOptions bitmapSizeOptions = BitmapSizeOptions.FromEmptyOptions();
 
             // Int32Rect.Empty converts the whole bitmap.
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmapHandle, IntPtr.Zero, System.Windows.Int32Rect.Empty, bitmapSizeOptions);
+            BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmapHandle, IntPtr.Zero, System.Windows.Int32Rect.Empty, bitmapSizeOptions);
+
+            // The BitmapSource holds its own copy of the pixels, so the GDI bitmap, the bitmap and
+            // the extracted icon are released. The shared system icon is left alone.
+            DeleteObject(bitmapHandle);
+            bitmap.Dispose();
+            if (!object.ReferenceEquals(icon, System.Drawing.SystemIcons.Application))
+            {
+                icon.Dispose();
+            }
+            return bitmapSource;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         /// <summary>
         /// Thread body for a single file that was enabled while the item is enabled.
@@ -2739,14 +2762,16 @@ namespace Intel.SmartPinLib.ProfileManager
 
         public override int GetHashCode()
         {
-            // Only Application items include the path in the hash.
+            // Only Application items include the path in the hash. Names and paths are hashed
+            // ignoring case, as Equals compares them.
             if (m_type == ApplicationItemType.Application)
             {
-                return (m_type.GetHashCode() ^ m_name.GetHashCode() ^ m_appPath.GetHashCode());
+                return (m_type.GetHashCode() ^ StringComparer.CurrentCultureIgnoreCase.GetHashCode(m_name) ^
+                        StringComparer.CurrentCultureIgnoreCase.GetHashCode(m_appPath));
             }
             else
             {
-                return (m_type.GetHashCode() ^ m_name.GetHashCode());
+                return (m_type.GetHashCode() ^ StringComparer.CurrentCultureIgnoreCase.GetHashCode(m_name));
             }
         }
 
