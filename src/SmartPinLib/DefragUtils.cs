@@ -27,7 +27,7 @@ namespace Intel.SmartPinLib
     public static class DefragUtils
     {
         private const int ExtentsOffset = 16;
-        private const int SmallExtentSize = 8;
+        internal const int SmallExtentSize = 8;
 
         /// <summary>
         /// Reads the file's runs into an unmanaged buffer, which GetPhysicalAddressArray frees.

@@ -96,11 +96,11 @@ namespace Intel.SmartPinLib
                 } // if
             } // if
 
-            lbaData = new byte[extentCount * 8];
+            lbaData = new byte[extentCount * DefragUtils.SmallExtentSize];
             for (int i = 0; i < extentCount; i++)
             {
-                BitConverter.GetBytes(extents[i].i32NextVcn).CopyTo(lbaData, i * 8);
-                BitConverter.GetBytes(extents[i].i32Lcn).CopyTo(lbaData, i * 8 + 4);
+                BitConverter.GetBytes(extents[i].i32NextVcn).CopyTo(lbaData, i * DefragUtils.SmallExtentSize);
+                BitConverter.GetBytes(extents[i].i32Lcn).CopyTo(lbaData, i * DefragUtils.SmallExtentSize + 4);
             } // for
 
             return SmartPinError.Status_Success;

@@ -481,9 +481,9 @@ namespace Intel.SmartPinLib.ProfileManager
                     throw new ApplicationFileItemPinException("Unable to pin a non-existent file.");
                 } // if
 
-                int posSpace = Path.IndexOf(":", 0);
-                String lettercombination = Path.Substring(0, posSpace + 1);
-                if (!SmartPinClass.GetBootDrive(lettercombination))
+                int posColon = Path.IndexOf(":", 0);
+                String drive = Path.Substring(0, posColon + 1);
+                if (!SmartPinClass.GetBootDrive(drive))
                 {
                     DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_WARNING, String.Format("[ApplicationFileItem.Pin] Unable to pin file \"{0}\".", Path));
                     m_enabled = false;
@@ -505,8 +505,7 @@ namespace Intel.SmartPinLib.ProfileManager
                 DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_INFO, String.Format("[ApplicationFileItem.Pin] \"{0}\" pinned.", m_name));
                 if (nLBAData == null)
                 {
-                    byte[] pin_result = new byte[1];
-                    LBAData = pin_result;
+                    LBAData = new byte[1];
                 } // if
                 else
                 {
@@ -592,9 +591,9 @@ namespace Intel.SmartPinLib.ProfileManager
                 // The drive prefix is everything up to and including the first colon, e.g.
                 // "C:\Apps\a.exe" gives "C:". Without a colon IndexOf returns -1 and an empty
                 // prefix is passed on.
-                int posSpace = Path.IndexOf(":", 0);
-                String lettercombination = Path.Substring(0, posSpace + 1);
-                if (!SmartPinClass.GetBootDrive(lettercombination))
+                int posColon = Path.IndexOf(":", 0);
+                String drive = Path.Substring(0, posColon + 1);
+                if (!SmartPinClass.GetBootDrive(drive))
                 {
                     DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_WARNING, String.Format("[ApplicationFileItem.Pin] Unable to pin file \"{0}\".", Path));
                     m_enabled = false;
@@ -620,9 +619,9 @@ namespace Intel.SmartPinLib.ProfileManager
 
                 if (LBAData == null)
                 {
-                    byte[] dbg_LBAData = null;
-                    uint dbg_ArraySize = 0;
-                    SmartPinError pinError = SmartPinClass.PinFileToCache(Path, ref dbg_LBAData, ref dbg_ArraySize, true);
+                    byte[] lbaData = null;
+                    uint arraySize = 0;
+                    SmartPinError pinError = SmartPinClass.PinFileToCache(Path, ref lbaData, ref arraySize, true);
 
                     switch (pinError)
                     {
@@ -632,17 +631,16 @@ namespace Intel.SmartPinLib.ProfileManager
                         case SmartPinError.Status_Error_HandleEOF:
 
                             DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_INFO, String.Format("[ApplicationFileItem.Pin] \"{0}\" pinned.", m_name));
-                            if (dbg_LBAData == null)
+                            if (lbaData == null)
                             {
                                 // The driver gave no range data, so a zeroed one-byte array marks
                                 // the item pinned (LBAData non-null) and is later recognised by
                                 // Unpin as having nothing to release.
-                                byte[] pin_result = new byte[1];
-                                LBAData = pin_result;
+                                LBAData = new byte[1];
                             } // if
                             else
                             {
-                                LBAData = dbg_LBAData;
+                                LBAData = lbaData;
                             } // else
                             break;
 
@@ -715,10 +713,10 @@ namespace Intel.SmartPinLib.ProfileManager
                 } // if
                 // unpin the file
                 
-                if (isSafeToUnpin == true)
+                if (isSafeToUnpin)
                 {
                     SmallExtent[] offsetArray = DefragUtils.ConvertByteArrayToSmallExtents(LBAData);
-                    UInt32 unpinLBAArrayErrorCount = (UInt32)0;
+                    UInt32 unpinLBAArrayErrorCount = 0;
                     int errorCode = DefragUtils.UnPinLBAArray(offsetArray, ref unpinLBAArrayErrorCount); // check for errors
 
                     // Throwing here leaves LBAData and RefCount untouched, so a later Unpin can
@@ -795,15 +793,13 @@ namespace Intel.SmartPinLib.ProfileManager
 
                 int sizeOfArray = 0;
                 SmallExtent[] newOffsetArray = DefragUtils.GetPhysicalAddressArray(fileData, diskExtents, ref sizeOfArray);
-                System.Runtime.InteropServices.GCHandle pinnedArray;
-                pinnedArray = new System.Runtime.InteropServices.GCHandle();
-                pinnedArray = System.Runtime.InteropServices.GCHandle.Alloc(newOffsetArray, System.Runtime.InteropServices.GCHandleType.Pinned);
+                System.Runtime.InteropServices.GCHandle pinnedArray = System.Runtime.InteropServices.GCHandle.Alloc(newOffsetArray, System.Runtime.InteropServices.GCHandleType.Pinned);
                 IntPtr addressOfNewArray = pinnedArray.AddrOfPinnedObject();
 
                 // Each extent is copied as 8 bytes, e.g. 3 extents give a 24-byte buffer. The
                 // array is pinned only so its address stays fixed while Marshal.Copy reads it.
-                byte[] newByteArray = new byte[sizeOfArray * 8];
-                System.Runtime.InteropServices.Marshal.Copy(addressOfNewArray, newByteArray, 0, sizeOfArray * 8);
+                byte[] newByteArray = new byte[sizeOfArray * DefragUtils.SmallExtentSize];
+                System.Runtime.InteropServices.Marshal.Copy(addressOfNewArray, newByteArray, 0, sizeOfArray * DefragUtils.SmallExtentSize);
                 pinnedArray.Free();
 
                 // Check if the disk extents are still the same
@@ -866,7 +862,7 @@ namespace Intel.SmartPinLib.ProfileManager
             } // try
             catch (Exception ex)
             {
-                DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_ERROR, String.Format("[ApplicationFileItem.IsValidFile] Exception: {0} (type {1})", ex.Message, ex.GetType().ToString()));
+                DebugTraces.Print(DEBUG_PRINT_LEVEL.DBG_LEVEL_ERROR, String.Format("[ApplicationFileItem.IsInvalidFile] Exception: {0} (type {1})", ex.Message, ex.GetType().ToString()));
                 return true;
             } // catch
         } // IsInvalidFile
@@ -949,7 +945,7 @@ namespace Intel.SmartPinLib.ProfileManager
             return !(item1 == item2);
         } // !=()
         #endregion
-    } // ApplicationFiletItem
+    } // ApplicationFileItem
 
     #region Events
     /// <summary>
