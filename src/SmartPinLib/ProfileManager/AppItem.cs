@@ -1367,13 +1367,13 @@ namespace Intel.SmartPinLib.ProfileManager
 
                 if (m_unpinnedEventHandlers != null)
                 {
-                    ApplicationItemEventArgs pinnedArgs = new ApplicationItemEventArgs(this);
+                    ApplicationItemEventArgs unpinnedArgs = new ApplicationItemEventArgs(this);
                     Delegate[] subscribers = m_unpinnedEventHandlers.GetInvocationList();
 
                     foreach (Delegate subscriber in subscribers)
                     {
                         ApplicationItem_OnUnpinEventDelegate d = subscriber as ApplicationItem_OnUnpinEventDelegate;
-                        d(this, pinnedArgs);
+                        d(this, unpinnedArgs);
                     }
                 }
 
@@ -1456,17 +1456,15 @@ namespace Intel.SmartPinLib.ProfileManager
                 {
                     foreach (SmartPin.READYDRIVE_LBA_RANGE lbaRange in lbaData)
                     {
-                        SmartPin.READYDRIVE_LBA_RANGE lbaRangeArrIndex = lbaRange;
-
                         // An entry with Count 0 and both LBAs 0 ends that file's ranges. Later
                         // entries of the same file are skipped and the next file is read.
-                        if((lbaRangeArrIndex.Count == 0)&&
-                          (lbaRangeArrIndex.lba.LowerLBA==0) && 
-                          (lbaRangeArrIndex.lba.UpperLBA == 0))
+                        if((lbaRange.Count == 0)&&
+                          (lbaRange.lba.LowerLBA==0) && 
+                          (lbaRange.lba.UpperLBA == 0))
                         {
                             break;
                         }
-                        lbaDataCollection.Add(lbaRangeArrIndex);
+                        lbaDataCollection.Add(lbaRange);
                     }
                 }            
             }
@@ -1904,11 +1902,11 @@ namespace Intel.SmartPinLib.ProfileManager
                 // left out here and added back below only when both this item and the file are
                 // enabled. Example: others of 10 and 20 and a changed file of 5 give 30, then 35.
                 ActualSize = 0; 
-                foreach (ApplicationFileItem appFileIndex in Files)
+                foreach (ApplicationFileItem otherFile in Files)
                 {
-                    if ((appFileIndex != appFile) && appFileIndex.Exists && appFileIndex.Enabled)
+                    if ((otherFile != appFile) && otherFile.Exists && otherFile.Enabled)
                     {
-                        ActualSize += appFileIndex.ActualSize;
+                        ActualSize += otherFile.ActualSize;
                     }
                 }
             }
@@ -1922,11 +1920,11 @@ namespace Intel.SmartPinLib.ProfileManager
                     }
                 }
                 ActualSize = 0;
-                foreach (ApplicationFileItem appFileIndex in Files)
+                foreach (ApplicationFileItem otherFile in Files)
                 {
-                    if ((appFileIndex != appFile) && appFileIndex.Exists && appFileIndex.Enabled)
+                    if ((otherFile != appFile) && otherFile.Exists && otherFile.Enabled)
                     {
-                        ActualSize += appFileIndex.ActualSize;
+                        ActualSize += otherFile.ActualSize;
                     }
                 }
             }
@@ -2713,7 +2711,7 @@ namespace Intel.SmartPinLib.ProfileManager
             lock (m_thisLock)
             {
                 m_unpinAppFileThread = new Thread(new ParameterizedThreadStart(UnpinAppFile));
-                m_unpinAppFileThread.Name = "UnpinAppFiles Thread";
+                m_unpinAppFileThread.Name = "UnpinAppFile Thread";
                 m_unpinAppFileThread.IsBackground = false;
             }
         }
