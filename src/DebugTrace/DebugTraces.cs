@@ -78,8 +78,7 @@ namespace Intel.DebugTrace
         /// <returns>Always true</returns>
         public static bool MessageBox(string messageToShow)
         {
-            bool result = true;
-            return result;
+            return true;
         }
     }
 }

@@ -125,7 +125,7 @@ namespace Intel.SmartPinLib.ProfileManager
     /// </summary>
     /// <param name="profileItem">Profile object that raised the event.</param>
     /// <param name="e">Event arguments that provide current status of the ProfileItem object which raised the event.</param>   
-    public delegate void ProfileItem_OnRemoveAppItemEventDelegate(Object sener, ProfileItemEventArgs e);
+    public delegate void ProfileItem_OnRemoveAppItemEventDelegate(Object sender, ProfileItemEventArgs e);
     
     /// <summary>
     /// This delegate defines view of the event handler that implements ApplicationFileItem_OnChangedEnabled event.
