@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Intel.SmartPinLib.Tests
 {
-    /// <summary>Job 1: a file item from a path.</summary>
+    /// <summary>A file item from a path.</summary>
     public class FileItemTests : TempFolder
     {
         [Fact]

@@ -16,7 +16,7 @@ namespace Intel.SmartPinLib.Tests
     {
     }
 
-    /// <summary>Jobs 2 to 6: pinning a file into the cache, unpinning it, the dry run, the checks, the XML.</summary>
+    /// <summary>Pinning a file into the cache, unpinning it, the dry run, the checks, the XML.</summary>
     [Collection("Cache")]
     public class PinTests : TempFolder
     {

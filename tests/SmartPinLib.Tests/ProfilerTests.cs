@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Intel.SmartPinLib.Tests
 {
-    /// <summary>Job 7: the files an application uses when it runs.</summary>
+    /// <summary>The files an application uses when it runs.</summary>
     public class ProfilerTests : TempFolder
     {
         /// <summary>Writes an executable shell script into the test's folder.</summary>

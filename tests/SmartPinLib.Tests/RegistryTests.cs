@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Intel.SmartPinLib.Tests
 {
-    /// <summary>Job 8: the service's settings in the registry.</summary>
+    /// <summary>The service's settings in the registry.</summary>
     public class RegistryTests
     {
         [Fact]

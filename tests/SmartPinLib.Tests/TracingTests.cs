@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Intel.SmartPinLib.Tests
 {
-    /// <summary>Job 9: tracing.</summary>
+    /// <summary>Tracing.</summary>
     public class TracingTests
     {
         /// <summary>Keeps what is traced while a test runs.</summary>
