@@ -1953,7 +1953,7 @@ namespace Intel.SmartPinLib.ProfileManager
                     InitPinAppFileThread();
                     m_pinAppFileThread.Start(appFile);
                 }
-                else
+                else if (appFile.LBAData != null)
                 {
                     InitUnpinAppFileThread();
                     m_unpinAppFileThread.Start(appFile);

@@ -284,13 +284,19 @@ namespace Intel.SmartPinLib.ProfileManager
         }
 
         /// <summary>
-        /// A ProfileItemIsFilePinnedDelegate: when another application item already has the same
-        /// file pinned, counts one more holder of it and returns its LBAData, so the device is not
-        /// asked again.
+        /// A ProfileItemIsFilePinnedDelegate: a file that holds LBAData itself is pinned, and its
+        /// own LBAData is returned with no holder counted. Otherwise, when another application
+        /// item already has the same file pinned, counts one more holder of it and returns its
+        /// LBAData, so the device is not asked again.
         /// </summary>
-        /// <returns>The LBAData of the pinned file, or null.</returns>
+        /// <returns>The file's own LBAData, else that of the other pinned file, or null.</returns>
         public byte[] IsFilePinned(ApplicationFileItem appFile)
         {
+            if (appFile.LBAData != null)
+            {
+                return appFile.LBAData;
+            }
+
             foreach (ApplicationItem appItem in new ApplicationItemList(Applications))
             {
                 ApplicationFileItem pinnedFile = appItem.GetPinnedFile(appFile);
